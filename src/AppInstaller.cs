@@ -4,7 +4,8 @@
  * the version folder, reports coarse progress, and refreshes uninstall.exe in the parent folder.
  * InstallProductAsync runs that extraction, writes the request summary, and then removes older
  * installed versions unless they are the main setting, newer, or pinned. FindInstalledJob finds an
- * existing installation through the App Paths registry entries and loads its job file.
+ * existing installation through the App Paths registry entries and loads its job file, and
+ * Unregister deletes the entry of the current user or of all users.
  */
 using System;
 using System.IO;
@@ -16,6 +17,7 @@ using SyreRix;
 public static class AppInstaller
 	{
 	public const string InstallJobFileName = "InstallJob.xml";
+	const string AppPathsKey = @"Software\Microsoft\Windows\CurrentVersion\App Paths\";
 
 	static MelriLor.Shared.InstallationJob ReadRegInstallInfo(string path)
 		{
@@ -37,7 +39,7 @@ public static class AppInstaller
 				{
 				try
 					{
-					using(var k = hive.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\App Paths\" + product.MainExeName))
+					using(var k = hive.OpenSubKey(AppPathsKey + product.MainExeName))
 						{
 						var ret = ReadRegInstallInfo(k?.GetValue("Path") as string);
 						if(ret != null) return ret;
@@ -49,6 +51,13 @@ public static class AppInstaller
 		catch { }
 
 		return null;
+		}
+
+	public static void Unregister(MelriLor.Shared.InstallableProductSummary product, bool allUsers)
+		{
+		// A missing entry counts as removed; a denied deletion throws to the caller.
+		var hive = allUsers ? Microsoft.Win32.Registry.LocalMachine : Microsoft.Win32.Registry.CurrentUser;
+		hive.DeleteSubKeyTree(AppPathsKey + product.MainExeName, false);
 		}
 
 	public static Task ExtractApplicationAsync(string dir, Action<int> onProgress, int progressPieCount)

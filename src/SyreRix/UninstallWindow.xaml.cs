@@ -97,7 +97,7 @@ namespace SyreRix
 					foreach (var subdir in Directory.GetDirectories(_UninstallJob.DestinationDirectory))
 					{
 						Message = "Closing previous instances...";
-						var fn = Path.Combine(subdir, ProductInfo.LauncherConstants.MainExeName);
+						var fn = Path.Combine(subdir, ProductInfo.ProductSummary.MainExeName);
 						if(File.Exists(fn))
 						{
 							var process = new Process();
@@ -119,11 +119,11 @@ namespace SyreRix
 
 						Message = "Deleting " + Path.GetFileName(subdir) + "...";
 						var deleter = new DirectoryDeleter(subdir);
-						await Task.Run(new Action(deleter.TryDeleteMax));
+						await Task.Run(new Action(deleter.Remove));
 						// Any leftover item aborts before the job file is removed, which leaves
 						// the uninstall retryable.
-						if(deleter.RemainingItems.Length != 0)
-							throw new Exception("Failed to delete " + subdir + ". The following items are remaining:\n" + string.Join("\n", deleter.RemainingItems));
+						if(deleter.FailedPaths.Length != 0)
+							throw new Exception("Failed to delete " + subdir + ". The following items are remaining:\n" + string.Join("\n", deleter.FailedPaths));
 					}
 					// This runs only after every version folder is gone. The install folder is
 					// deleted only if nothing else remains in it.
