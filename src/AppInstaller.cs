@@ -17,6 +17,7 @@ using SyreRix;
 public static class AppInstaller
 	{
 	public const string InstallJobFileName = "InstallJob.xml";
+	public const string UninstallerFileName = "uninstall.exe";
 	const string AppPathsKey = @"Software\Microsoft\Windows\CurrentVersion\App Paths\";
 
 	static MelriLor.Shared.InstallationJob ReadRegInstallInfo(string path)
@@ -179,7 +180,7 @@ extractor.Extract(false, false);
 		static void ExtractUninstaller(string targetDir)
 			{
 			// extract uninstaller from resources if it's newer
-			string uninstallPath = Path.Combine(Path.GetDirectoryName(targetDir), "uninstall.exe");
+			string uninstallPath = Path.Combine(Path.GetDirectoryName(targetDir), UninstallerFileName);
 			Version installedUninstallerVersion = new Version(0, 0, 0, 0);
 			try
 				{

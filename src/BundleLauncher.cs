@@ -38,6 +38,7 @@ public static class LauncherArguments
 public class StartupLauncher
 {
 	public const string InstallJobFileName = "InstallJob.xml";
+	public const string BundleFileName = "MelriLorBundle.dll";
 
 	public static Action<object> InitializationHook;
 	private readonly bool _measureDisplayTime;
@@ -61,7 +62,7 @@ public class StartupLauncher
 		try
 		{
 			_loadLog.AppendLine($"[{(DateTime.Now - Process.GetCurrentProcess().StartTime).TotalMilliseconds:f0} msec]: Starting background load");
-			var bundleFullPath = Path.Combine(bundlePath, "MelriLorBundle.dll");
+			var bundleFullPath = Path.Combine(bundlePath, BundleFileName);
 			AssemblyResolver.RegisterResolveHandlers(bundleFullPath);
 			var asm = Assembly.LoadFrom(bundleFullPath);
 

@@ -82,13 +82,13 @@ namespace SyreRix
                     if (_lockWatcher == null)
                         Shutdown();
                 }
-                else if (string.Equals(Path.GetFileName(exePath), "uninstall.exe", StringComparison.OrdinalIgnoreCase))
+                else if (string.Equals(Path.GetFileName(exePath), AppInstaller.UninstallerFileName, StringComparison.OrdinalIgnoreCase))
                 {
                     var jobFile = Path.Combine(exeDir, AppInstaller.InstallJobFileName);
                     UninstallJobFile = File.Exists(jobFile) ? jobFile : null;
                     new UninstallWindow().Show();
                 }
-                else if (File.Exists(Path.Combine(exeDir, "MelriLorBundle.dll")))
+                else if (File.Exists(Path.Combine(exeDir, StartupLauncher.BundleFileName)))
                 {
                     var (launcher, splash) = ShowSplash();
                     launcher.StartBackgroundLoad(splash, exeDir, null, false);
