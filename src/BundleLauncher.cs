@@ -120,9 +120,8 @@ public class StartupLauncher
 	{
 		if (ii < 0)
 			return;
-		// Reported stage numbers are offset by StageCount; with 8 stages and no timing, every
-		// stage is marked loaded from the first call.
-		CompleteProgress(ii + StageCount);
+		// With display timing, reported stage numbers are offset by StageCount into the second half.
+		CompleteProgress(_measureDisplayTime ? ii + StageCount : ii);
 	}
 
 	private void CompleteProgress(int ii)

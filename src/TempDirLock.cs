@@ -167,7 +167,7 @@ static public class TempDirLock
 						m_App.Dispatcher.BeginInvoke((Action) (() => UnregisterSelf(true) ), new object[0]);
 						}
 					}
-					).Start();
+					) { IsBackground = true }.Start();	//background, so the app can exit while the locking process still runs
 			else    //assume we are the only instance from this temp dir, so that we can just check its persistence
 				UnregisterSelf(true);	//start monitoring
 			}

@@ -90,7 +90,7 @@ namespace SyreRix
                 }
                 else if (File.Exists(Path.Combine(exeDir, StartupLauncher.BundleFileName)))
                 {
-                    var (launcher, splash) = ShowSplash();
+                    var (launcher, splash) = ShowSplash(false);
                     launcher.StartBackgroundLoad(splash, exeDir, null, false);
                 }
                 else
@@ -110,7 +110,8 @@ namespace SyreRix
         {
             var product = ProductInfo.ProductSummary;
             TempDirLock.CleanStaleDirectories(product.ProductName);
-            var (launcher, splash) = ShowSplash();
+            // The install fills the first half of the stages, and the bundle the second.
+            var (launcher, splash) = ShowSplash(true);
 
             var job = AppInstaller.FindInstalledJob(product);
             var rootDir = job?.DestinationDirectory;
@@ -133,9 +134,9 @@ namespace SyreRix
             launcher.StartBackgroundLoad(splash, folder, null, job == null);
         }
 
-        private (StartupLauncher, SplashWindow) ShowSplash()
+        private (StartupLauncher, SplashWindow) ShowSplash(bool measureDisplayTime)
         {
-            var launcher = new StartupLauncher(false);
+            var launcher = new StartupLauncher(measureDisplayTime);
             launcher.ErrorOccurred += ex => Dispatcher.Invoke(() => ShowError(ex));
             var splash = new SplashWindow(launcher);
             splash.Show();
