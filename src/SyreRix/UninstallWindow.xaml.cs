@@ -111,11 +111,11 @@ namespace SyreRix
 							if(process.ExitCode != 0) {
 								throw new Exception("Failed to close all instances of " + fn);
 							}
+							// The exe can stay locked briefly after the closing process exits, so
+							// deletion waits for the lock to clear.
+							if(!await WaitForFileUnlocked(fn, 2000))
+								throw new Exception(fn + " is still running and cannot be deleted");
 						}
-						// The exe can stay locked briefly after the closing process exits, so
-						// deletion waits for the lock to clear; a folder without it has nothing to wait for.
-						if(File.Exists(fn) && !await WaitForFileUnlocked(fn, 2000))
-							throw new Exception(fn + " is still running and cannot be deleted");
 
 						Message = "Deleting " + Path.GetFileName(subdir) + "...";
 						var deleter = new DirectoryDeleter(subdir);
