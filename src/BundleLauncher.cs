@@ -68,11 +68,11 @@ public class StartupLauncher
 
 			// An unsigned assembly gives a null token, treated as empty so the comparison below
 			// has something to compare.
-			var expectedToken = asm.GetName().GetPublicKeyToken() ?? new byte[0];
-			var actualToken = mainWindow.GetType().Assembly.GetName().GetPublicKeyToken() ?? new byte[0];
+			var bundleToken = asm.GetName().GetPublicKeyToken() ?? new byte[0];
+			var launcherToken = mainWindow.GetType().Assembly.GetName().GetPublicKeyToken() ?? new byte[0];
 			// The check runs only when the launcher itself is signed; then the bundle must carry
 			// the same token.
-			if(actualToken.Length > 0 && !actualToken.SequenceEqual(expectedToken))
+			if(launcherToken.Length > 0 && !launcherToken.SequenceEqual(bundleToken))
 				throw new Exception($"Invalid public key token on {asm.Location}");
 
 			var libLoader = asm.GetType("MelriLor.EntryPoint").GetMethod("BackgroundInit");
@@ -116,18 +116,18 @@ public class StartupLauncher
 
 	public LoadingStage[] LoadingStages => _loadingStages;
 
-	private void SetProgress(string desc, int ii)
+	private void SetProgress(string desc, int stage)
 	{
-		if (ii < 0)
+		if (stage < 0)
 			return;
 		// With display timing, reported stage numbers are offset by StageCount into the second half.
-		CompleteProgress(_measureDisplayTime ? ii + StageCount : ii);
+		CompleteProgress(_measureDisplayTime ? stage + StageCount : stage);
 	}
 
-	private void CompleteProgress(int ii)
+	private void CompleteProgress(int loadedCount)
 	{
 		for (int i = 0; i < LoadingStages.Length; i++)
-			LoadingStages[i].IsLoaded = ii > i;
+			LoadingStages[i].IsLoaded = loadedCount > i;
 	}
 
 	public void ConfigureSplashWindow(Window w)
