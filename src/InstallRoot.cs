@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection.Emit;
 
 /// <summary>
 /// Represents a thin layer that manages the crude structure of install directories

@@ -145,7 +145,7 @@ static public class TempDirLock
 				if(pid==null)
 					throw new Exception("Unknown locking pid");
 
-				process =System.Diagnostics.Process.GetProcessById(pid.GetValueOrDefault());
+				process =System.Diagnostics.Process.GetProcessById(pid.Value);
 				}
 				catch
 				{
@@ -159,12 +159,12 @@ static public class TempDirLock
 					try
 						{
 						process.WaitForExit(); //will wait until parent process exit, then clear our temp files
-						m_App.Dispatcher.BeginInvoke((Action) (() => UnregisterSelf(false) ), new object[0]);
+						m_App.Dispatcher.BeginInvoke((Action) (() => UnregisterSelf(false) ));
 						}
 						catch
 						{
 						// If waiting fails, falls back to the one-second polling watchdog.
-						m_App.Dispatcher.BeginInvoke((Action) (() => UnregisterSelf(true) ), new object[0]);
+						m_App.Dispatcher.BeginInvoke((Action) (() => UnregisterSelf(true) ));
 						}
 					}
 					) { IsBackground = true }.Start();	//background, so the app can exit while the locking process still runs

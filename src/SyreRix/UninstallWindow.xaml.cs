@@ -119,7 +119,7 @@ namespace SyreRix
 
 						Message = "Deleting " + Path.GetFileName(subdir) + "...";
 						var deleter = new DirectoryDeleter(subdir);
-						await Task.Run(new Action(deleter.Remove));
+						await Task.Run(deleter.Remove);
 						// Any leftover item aborts before the job file is removed, which leaves
 						// the uninstall retryable.
 						if(deleter.FailedPaths.Length != 0)
