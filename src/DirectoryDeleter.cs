@@ -9,7 +9,7 @@ using System.IO;
 public class DirectoryDeleter
 	{
 	private string m_RootDir;
-	private List<string> m_FilesToDelay = new List<string>();
+	private List<string> m_FailedPaths = new List<string>();
 
 	public DirectoryDeleter(string root)
 		{
@@ -40,7 +40,7 @@ public class DirectoryDeleter
 			catch(Exception)
 				{
 				// A failed file does not stop the rest of the tree from being processed.
-				m_FilesToDelay.Add(file);
+				m_FailedPaths.Add(file);
 				}
 			}
 
@@ -58,7 +58,7 @@ public class DirectoryDeleter
 			}
 		catch(Exception)
 			{
-			m_FilesToDelay.Add(fileDir);
+			m_FailedPaths.Add(fileDir);
 			}
 		}
 
@@ -66,7 +66,7 @@ public class DirectoryDeleter
 		{
 		get
 			{
-			return m_FilesToDelay.ToArray();
+			return m_FailedPaths.ToArray();
 			}
 		}
 	}

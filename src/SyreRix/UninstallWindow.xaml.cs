@@ -31,12 +31,12 @@ namespace SyreRix
 					var fileName = App.UninstallJobFile ?? throw new Exception("Missing uninstall job");
 					_UninstallJob = InstallationJob.Load(fileName);
 
-					var myPath = Path.GetFullPath(_UninstallJob.DestinationDirectory);
-					var thePath = Path.GetFullPath(Path.GetDirectoryName(fileName));
+					var destination = Path.GetFullPath(_UninstallJob.DestinationDirectory);
+					var jobFolder = Path.GetFullPath(Path.GetDirectoryName(fileName));
 					// The job file must sit in the destination folder itself or in one of its
 					// direct subfolders.
-					if (myPath != thePath && myPath != Path.GetDirectoryName(thePath))
-						throw new Exception(fileName + " is not inside " + myPath + " or its parent");
+					if (destination != jobFolder && destination != Path.GetDirectoryName(jobFolder))
+						throw new Exception(fileName + " is not inside " + destination + " or its parent");
 				}
 				catch (Exception ex)
 				{
